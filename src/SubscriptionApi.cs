@@ -5,7 +5,8 @@
  * aborts the request when the cancellation token fires. Signed operations first request a
  * challenge, check every field of the returned message against the device binding, then sign that
  * exact message. Licences are three-part tokens checked against the trusted key and issuer, and
- * the last good one is cached for transport outages.
+ * the last good one is cached for transport outages. ClientBilling is the purchase dialog's billing
+ * session over this API, authenticated by the binding's billing receipt.
  */
 using System;
 using System.Collections.Generic;
@@ -90,6 +91,8 @@ namespace DorroLix
                     cancel.ThrowIfCancellationRequested();
                     string detail = "Не удалось связаться с сервисом Ключер.";
                     string code = null;
+                    // The status is read first, because a disposed response no longer reports it.
+                    object status = ex.Response is HttpWebResponse ? (object)(int)((HttpWebResponse)ex.Response).StatusCode : null;
                     // The error body is read under the same size limit; decoding failures are
                     // swallowed so the generic message and a null code survive.
                     if (ex.Response != null) using (ex.Response) using (StreamReader reader = new StreamReader(ex.Response.GetResponseStream()))
@@ -105,7 +108,7 @@ namespace DorroLix
                     IOException wrapped = new IOException(detail, ex);
                     // The status is recorded only when the failure carried an HTTP response;
                     // timeouts and connection failures leave it unset.
-                    if (ex.Response as HttpWebResponse != null) wrapped.Data["httpStatus"] = (int)((HttpWebResponse)ex.Response).StatusCode;
+                    if (status != null) wrapped.Data["httpStatus"] = status;
                     if (code != null) wrapped.Data["code"] = code;
                     throw wrapped;
                 }
@@ -478,6 +481,92 @@ namespace DorroLix
             Dictionary<string,object> doc=VerifyLicense(token,binding,publicKey,issuer,Convert.ToInt64(raw["iat"]));
             object value; if(!doc.TryGetValue("subscription_until",out value)) return null;
             long grace=Convert.ToInt64(value); if(grace<Convert.ToInt64(doc["exp"])) throw new IOException("Некорректный срок подписки."); return grace;
+        }
+    }
+
+    /// <summary>
+    /// The billing session SubscriptionForm works through. Calls block, never overlap, and run on
+    /// pool threads; each failure is an IOException or OperationCanceledException.
+    /// </summary>
+    internal interface IClientBilling : IDisposable
+    {
+        Dictionary<string, object> Status(CancellationToken cancel);
+        /// <summary>requestJson is sent verbatim, since it is the invoice's idempotency key.</summary>
+        Dictionary<string, object> Invoice(string requestJson, CancellationToken cancel);
+        byte[] Pdf(string invoiceId, CancellationToken cancel);
+    }
+
+    /// <summary>
+    /// Billing over SubscriptionApi. Every body carries client_id and the DPAPI-unwrapped billing
+    /// receipt as billing_token; no device key or PIN is involved. Follow streams live statuses to
+    /// an open form until Dispose.
+    /// </summary>
+    internal sealed class ClientBilling : IClientBilling
+    {
+        private readonly SubscriptionApi api;
+        private readonly TokenBinding binding;
+        private readonly CancellationTokenSource stop = new CancellationTokenSource();
+
+        public ClientBilling(SubscriptionApi api, TokenBinding binding)
+        {
+            this.api = api;
+            this.binding = binding;
+        }
+
+        private string Receipt()
+        {
+            string receipt = binding.ReadBillingReceipt();
+            if (string.IsNullOrEmpty(receipt)) throw new IOException("Нет доступа к оплате для этого устройства. Повторите привязку приложения.");
+            return receipt;
+        }
+
+        public Dictionary<string, object> Status(CancellationToken cancel)
+        {
+            return api.Post("/api/client-billing/status", new { client_id = binding.ClientId, billing_token = Receipt() }, 15000, cancel);
+        }
+
+        /// <summary>
+        /// The request travels as the string field request, so its bytes reach the server
+        /// unchanged instead of being encoded a second time.
+        /// </summary>
+        public Dictionary<string, object> Invoice(string requestJson, CancellationToken cancel)
+        {
+            return api.Post("/api/client-billing/invoice", new { client_id = binding.ClientId, billing_token = Receipt(), request = requestJson }, 15000, cancel);
+        }
+
+        public byte[] Pdf(string invoiceId, CancellationToken cancel)
+        {
+            return api.InvoicePdf(new { client_id = binding.ClientId, billing_token = Receipt(), invoice_id = invoiceId }, cancel);
+        }
+
+        /// <summary>
+        /// Starts a background thread that hands each pushed status to form.ApplyLive on the UI
+        /// thread. A closed or failed stream is reopened after 10 seconds; Dispose ends it. Returns
+        /// this, so a form factory can return the result directly.
+        /// </summary>
+        public ClientBilling Follow(SubscriptionForm form)
+        {
+            CancellationToken cancel = stop.Token;
+            new Thread(delegate() {
+                while (!cancel.IsCancellationRequested)
+                {
+                    try
+                    {
+                        api.BillingEvents(new { client_id = binding.ClientId, billing_token = Receipt() }, delegate(Dictionary<string, object> status) {
+                            if (!cancel.IsCancellationRequested) form.BeginInvoke(new Action<Dictionary<string, object>>(form.ApplyLive), status);
+                        }, cancel);
+                    }
+                    catch (Exception) { }
+                    cancel.WaitHandle.WaitOne(10000);
+                }
+            }) { IsBackground = true, Name = "DorroLix billing events" }.Start();
+            return this;
+        }
+
+        /// <summary>Cancels the event stream; a running call ends through its own token.</summary>
+        public void Dispose()
+        {
+            stop.Cancel();
         }
     }
 }

@@ -4,7 +4,8 @@
  * goes through Run, which opens the session from the factory on first use, disables the inputs and
  * reports errors in Result. The busy flag keeps calls from overlapping and blocks closing the
  * form. Status pushed in through ApplyLive is held while a call runs and applied when it ends.
- * Dispose cancels outstanding work and releases the session.
+ * Dispose cancels outstanding work and releases the session. BillingPlan is one tariff of the
+ * catalogue and formats amounts and the status sentence.
  */
 namespace DorroLix;
 
@@ -12,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -330,4 +332,61 @@ internal sealed class SubscriptionForm : Form {
     }
     base.Dispose(disposing);
   }
+}
+
+/// <summary>
+/// One subscription term. Amounts are kopecks for the whole term, already discounted: Amount is
+/// the base price and Addon the price of one extra device or USB token.
+/// </summary>
+internal sealed class BillingPlan {
+  public string Code, Name;
+  public long Amount, Addon;
+  public int Discount;
+  /// <summary>Russian grouping: a no-break space between thousands and before the sign.</summary>
+  static readonly NumberFormatInfo Roubles = new NumberFormatInfo {
+    NumberGroupSeparator = "\u00a0", NumberDecimalSeparator = "," };
+
+  public long Total(int clients, int signatures) {
+    return Amount + ((long)clients + signatures) * Addon;
+  }
+  /// <summary>
+  /// Whole roubles unless there are kopecks: 99000 → "990 ₽", 267300 → "2 673 ₽",
+  /// 99050 → "990,50 ₽".
+  /// </summary>
+  public static string Money(long kop) {
+    return (kop / 100m).ToString(kop % 100 == 0 ? "#,0" : "#,0.00", Roubles) + "\u00a0₽";
+  }
+  /// <summary>
+  /// The plans array of an authenticated status: {code, name, amount_kop, addon_kop, discount}.
+  /// A missing key throws KeyNotFoundException; an empty catalogue throws before the form
+  /// clears its list.
+  /// </summary>
+  public static IEnumerable<BillingPlan> Catalogue(Dictionary<string, object> status) {
+    var plans = new List<BillingPlan>();
+    foreach (Dictionary<string, object> row in (IEnumerable)status["plans"]) {
+      plans.Add(new BillingPlan { Code = WireJson.Text(row, "code"), Name = WireJson.Text(row, "name"),
+        Amount = Convert.ToInt64(row["amount_kop"]), Addon = Convert.ToInt64(row["addon_kop"]),
+        Discount = Convert.ToInt32(row["discount"]) });
+    }
+    if (plans.Count == 0) throw new System.IO.IOException("Сервис не прислал тарифы подписки.");
+    return plans;
+  }
+  /// <summary>
+  /// A sentence for state (paid, trial, unpaid, expired) with the date from paid_until or
+  /// valid_until when present.
+  /// </summary>
+  public static string StatusText(Dictionary<string, object> status) {
+    var state = WireJson.Text(status, "state");
+    DateTimeOffset until;
+    var date = DateTimeOffset.TryParse(WireJson.Text(status, "paid_until") ?? WireJson.Text(status, "valid_until"),
+        CultureInfo.InvariantCulture, DateTimeStyles.None, out until) ? " до " + until.ToLocalTime().ToString("dd.MM.yyyy") : "";
+    switch (state) {
+      case "paid": return "Подписка оплачена" + date + ".";
+      case "trial": return "Действует пробный период" + date + ".";
+      case "unpaid": return "Подписка не оплачена. Выставьте счёт и оплатите его.";
+      case "expired": return "Срок подписки истёк. Выставьте счёт на продление.";
+      default: return "Состояние подписки: " + (state ?? "неизвестно") + ".";
+    }
+  }
+  public override string ToString() { return Name; }
 }
