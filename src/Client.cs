@@ -438,13 +438,13 @@ namespace DorroLix {
  }
 
  internal static class UpdateServer {
-   public const string Address = "http://203.0.113.27:18533/api/ota/download/";
+   public static string Address { get { return Environment.GetEnvironmentVariable("DORROLIX_UPDATE_FEED") ?? "http://203.0.113.27:18533/api/ota/download/"; } }
    public const string ManifestName = "DorroLix-latest.json";
    public static Uri Feed { get { return new Uri(Address, UriKind.Absolute); } }
    /// <summary>
    /// Feed comes first and a second fixed address follows as an alternative candidate.
    /// </summary>
-   public static Uri[] Candidates { get { return new[] { Feed, new Uri("http://192.168.0.14:8070/api/ota/download/") }; } }
+   public static Uri[] Candidates { get { return new[] { Feed, new Uri(Environment.GetEnvironmentVariable("DORROLIX_UPDATE_FEED") ?? "http://192.168.0.14:8070/api/ota/download/") }; } }
  }
 
  /// <summary>

@@ -16,10 +16,10 @@ namespace DorroLix {
 		public const string CertificateSha256 = "51526fb70cb55c819b3a6e7dbb5c5e9fa56a677d8a7af98e98b2effc762826f2";
 		public const string PublicKey = "pI63zWrmCYJq8ndh1S5OgBCmSytmVAn7CtXRK9kJ+B0=";
 		public const string Issuer = "dorrolix-control-v1";
-		public static Uri Api { get { return new Uri("https://203.0.113.10:18531/"); } }
+		public static Uri Api { get { return new Uri(Environment.GetEnvironmentVariable("DORROLIX_CONTROL_API") ?? "https://203.0.113.10:18531/"); } }
 		public static Uri ResolveApi() {
 			WebException lastFailure = null;
-			foreach (Uri candidate in new Uri[] { Api, new Uri("https://192.168.0.14:18531/") }) {
+			foreach (Uri candidate in new Uri[] { Api, new Uri(Environment.GetEnvironmentVariable("DORROLIX_CONTROL_API") ?? "https://192.168.0.14:18531/") }) {
 				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(candidate, "/health"));
 				request.Proxy = null;
 				request.Timeout = 2500;
