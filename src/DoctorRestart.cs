@@ -277,7 +277,7 @@ namespace DorroLix
             Version parsed;
             string id = DoctorData.Text(fields, "BootId", "");
             string version = DoctorData.Text(fields, "Version", "");
-            if (fields.Count != 3 || !fields.TryGetValue("Schema", out schema) || !(schema is int) ||
+            if (fields == null || fields.Count != 3 || !fields.TryGetValue("Schema", out schema) || !(schema is int) ||
                 ((int)schema != 1 && (int)schema != 2) ||
                 !fields.TryGetValue("BootId", out value) ||
                 (value != null && !(value is string)) || !fields.ContainsKey("Version") ||
