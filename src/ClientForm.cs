@@ -286,25 +286,12 @@ namespace DorroLix {
         /// Attaches State.Busid through the loopback listener and keeps the port the tool reports.
         /// </summary>
         async Task Attach() {
-            tool = UsbipTool();
+            tool = DoctorProbe.UsbipTool();
             if (tool == null) throw new IOException("Не найден USB/IP. Установите его через диагностику в настройках.");
             CommandResult result = await Transport.RunToolAsync(tool, "--tcp-port " + Transport.LocalPort + " attach -r 127.0.0.1 -b " + busid);
             Match number = Regex.Match(result.Output + "\n" + result.Error, "port\\s+([0-9]+)", RegexOptions.IgnoreCase);
             if (result.ExitCode != 0 || !number.Success || !int.TryParse(number.Groups[1].Value, out port) || port < 1) { port = 0; throw new IOException("USB/IP не подключил ЭЦП. " + (result.Error + " " + result.Output).Trim()); }
             View();
-        }
-        /// <summary>
-        /// Where DoctorProbe looks: the bundled driver\EdoUsb.exe, usbip.exe under USBip or
-        /// USBip-win2 in either Program Files root, then each PATH entry.
-        /// </summary>
-        string UsbipTool() {
-            List<string> candidates = new List<string> { Path.Combine(directory, "driver", "EdoUsb.exe") };
-            foreach (string root in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) })
-                foreach (string folder in new[] { "USBip", "USBip-win2" })
-                    if (!string.IsNullOrEmpty(root)) candidates.Add(Path.Combine(root, folder, "usbip.exe"));
-            foreach (string folder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
-                try { candidates.Add(Path.Combine(folder, "usbip.exe")); } catch { }
-            return candidates.FirstOrDefault(File.Exists);
         }
         async Task Detach() {
             if (port < 1) return;

@@ -104,7 +104,7 @@ namespace DorroLix
             return new Dictionary<string, object> {
                 { "code", "0x00000000" }, { "cardServiceState", DoctorNative.ServiceState("SCardSvr") }, { "certificateServiceState", DoctorNative.ServiceState("CertPropSvc") },
                 { "otherCspInstalled", otherCspInstalled },
-                { "usbipInstalled", RegistryExists(@"SYSTEM\CurrentControlSet\Services\usbip2_ude") && UsbipToolPresent() },
+                { "usbipInstalled", RegistryExists(@"SYSTEM\CurrentControlSet\Services\usbip2_ude") && UsbipTool() != null },
                 { "cryptoProInstalled", csp }, { "cryptoProVersion", cspVersion }, { "browserPluginInstalled", plugin }, { "devices", devices },
                 { "staleCardDialogs", DoctorDialogs.Count() }, { "browser", BrowserState() }
             };
@@ -154,21 +154,22 @@ namespace DorroLix
 
         /// <summary>
         /// Checks, in order, a bundled tool next to this assembly, then usbip.exe under two folder
-        /// names in either Program Files root, then each PATH entry, returning on the first hit.
+        /// names in either Program Files root, then each PATH entry, returning the first hit or null.
         /// </summary>
-        private static bool UsbipToolPresent()
+        internal static string UsbipTool()
         {
-            if (File.Exists(Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "driver", "EdoUsb.exe"))) return true;
+            string bundled = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "driver", "EdoUsb.exe");
+            if (File.Exists(bundled)) return bundled;
             foreach (string root in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) })
                 foreach (string folder in new[] { "USBip", "USBip-win2" })
-                    if (!string.IsNullOrEmpty(root) && File.Exists(Path.Combine(root, folder, "usbip.exe"))) return true;
+                    if (!string.IsNullOrEmpty(root) && File.Exists(Path.Combine(root, folder, "usbip.exe"))) return Path.Combine(root, folder, "usbip.exe");
             foreach (string folder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
             {
                 // A malformed PATH entry can make Path.Combine throw, so each entry is tried on
                 // its own and its error is ignored.
-                try { if (File.Exists(Path.Combine(folder, "usbip.exe"))) return true; } catch { }
+                try { if (File.Exists(Path.Combine(folder, "usbip.exe"))) return Path.Combine(folder, "usbip.exe"); } catch { }
             }
-            return false;
+            return null;
         }
 
         internal static Dictionary<string, object> CardState()

@@ -131,7 +131,7 @@ namespace DorroLix {
         }
         static async Task<TokenCatalog> Catalog(Transport transport) { return TokenCatalog.Parse(WireJson.Decode(await transport.StatusAsync())); }
         static State StateOf(TokenCatalog catalog, TokenChoice choice) { return JsonFile.Decode<State>(Encoding.UTF8.GetBytes(catalog.StateFor(choice.Slot))); }
-        /// <summary>The usbip.exe on PATH, the last place ClientForm.UsbipTool looks.</summary>
+        /// <summary>The usbip.exe on PATH, the last place DoctorProbe.UsbipTool looks.</summary>
         static string Tool { get { return (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Select(folder => Path.Combine(folder, "usbip.exe")).First(File.Exists); } }
         /// <summary>Connect's steps after the licence: the only token's state, Start, and the tool's attach; returns the port.</summary>
         static async Task<int> Attach(Transport transport) {
