@@ -165,8 +165,9 @@ namespace DorroLix {
         /// while diagnostics run; it is brought forward instead of opening a second one.
         /// </summary>
         bool Occupied() {
-            if (OwnedForms.Length == 0) return false;
-            OwnedForms[0].Activate(); return true;
+            Form open = OwnedForms.FirstOrDefault(f => f.Visible);
+            if (open == null) return false;
+            open.Activate(); return true;
         }
 
         string SetupPin() { using (PinDialog dialog = new PinDialog(true)) return dialog.ShowDialog() == DialogResult.OK ? dialog.PinValue : null; }

@@ -2,9 +2,9 @@
  * The jobs of the design, one test each, run through the program's own classes as the program
  * joins them, against the stand-ins that tests/run.sh starts (stubs/.run/env): pairing, connecting
  * up to the licence refusal, the transport behind the licence, disconnecting, the token choice,
- * the support chat, the subscription, the update check, the doctor's check, and the worker and
- * removal modes as child processes. The tray client runs on one long-lived UI thread, where a
- * timer answers its PIN dialogs.
+ * the support chat, the subscription, the update check, the menu windows after a message box,
+ * the doctor's check, and the worker and removal modes as child processes. The tray client runs on
+ * one long-lived UI thread, where a timer answers its PIN dialogs.
  */
 using System;
 using System.Collections.Generic;
@@ -352,6 +352,22 @@ namespace DorroLix {
                 File.Delete(Path.Combine(feed, UpdateServer.ManifestName)); File.Delete(Path.Combine(feed, "DorroLixSetup-99.0.0.exe"));
                 if (Directory.Exists(folder)) Directory.Delete(folder, true);
             }
+        }
+
+        [Fact]
+        public void MenuWindowsOpenAfterAClosedMessageBoxButNotOverAnOpenWindow() {
+            OnUi(() => {
+                using (ClientForm client = Client()) using (var timer = new System.Windows.Forms.Timer { Interval = 100 }) {
+                    var occupied = (Func<bool>)typeof(ClientForm).GetMethod("Occupied", BindingFlags.NonPublic | BindingFlags.Instance).CreateDelegate(typeof(Func<bool>), client);
+                    timer.Tick += delegate { foreach (Form box in client.OwnedForms.Where(form => form.Visible)) box.Close(); };
+                    timer.Start();
+                    MessageBox.Show(client, "Установлена последняя версия Ключер.", "Обновление Ключер");
+                    timer.Stop();
+                    Assert.False(occupied());
+                    using (var open = new Form()) { open.Show(client); Assert.True(occupied()); }
+                }
+                return Task.FromResult(true);
+            });
         }
 
         // ---- 2.-5. doctor, worker and removal modes ----
