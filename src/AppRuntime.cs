@@ -6,8 +6,8 @@
  * uploading flags, and RefreshButtons turns those flags into button states; a link beside the
  * status asks for a human specialist through ChatClient.Human. A form-wide
  * cancellation source is cancelled on closing; each Open creates a fresh linked polling source and
- * cancels the previous one. TokenCatalog.Parse validates every server entry and keeps its raw
- * state per slot, so StateFor can re-encode it later.
+ * cancels and disposes the previous one. TokenCatalog.Parse validates every server entry and keeps
+ * its raw state per slot, so StateFor can re-encode it later.
  */
 using System;
 using System.Collections;
@@ -78,9 +78,9 @@ readonly LinkLabel newMessages=new LinkLabel{Text="К новым сообщен�
  /// <summary>
  /// The opening flag stops the retry link and Shown from starting overlapping opens. History and
  /// shown are cleared only after a successful open, so a failed retry keeps the old conversation on
- /// screen and ready unchanged.
+ /// screen and ready unchanged, and a session that was ready goes on polling its dialog.
  /// </summary>
- async System.Threading.Tasks.Task Open(){if(opening||closed)return;opening=true;errorBanner.Visible=false;Status("Подключаемся к поддержке…");try{if(polling!=null)polling.Cancel();polling=System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token);var result=await client.Open(authorize,polling.Token);if(closed)return;history.ClearMessages();shown.Clear();Render(result);ready=true;RefreshButtons();Loop(polling.Token);}catch(Exception error){Error(error);}finally{opening=false;}}
+ async System.Threading.Tasks.Task Open(){if(opening||closed)return;opening=true;errorBanner.Visible=false;Status("Подключаемся к поддержке…");try{if(polling!=null){polling.Cancel();polling.Dispose();}polling=System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token);var result=await client.Open(authorize,polling.Token);if(closed)return;history.ClearMessages();shown.Clear();Render(result);ready=true;RefreshButtons();Loop(polling.Token);}catch(Exception error){Error(error);if(ready&&!closed)Loop(polling.Token);}finally{opening=false;}}
  /// <summary>
  /// Each pass polls, renders, hides the banner, retries queued messages if any, then waits 100 ms;
  /// after a failure it waits 5 s instead. Cancellation of this session's token ends the loop.

@@ -393,7 +393,7 @@ namespace DorroLix {
       // A nonzero exit, any error text or a port below 1 leaves absence unproven.
       if (listing == null || listing.ExitCode != 0 || port < 1 || !string.IsNullOrWhiteSpace(listing.Error)) return false;
       string text = (listing.Output ?? "").Trim();
-      if (text.Length == 0) return true;
+      if (text.Length == 0) return false;
       if (!text.StartsWith("Imported USB devices", StringComparison.Ordinal)) return false;
       // A populated header with no port row is a listing we did not fully
       // understand: unproven.

@@ -17,6 +17,6 @@ namespace DorroLix {
 		/// An offset of +420 minutes gives "UTC+07:00", −210 gives "UTC-03:30" and 0 gives plain
 		/// "UTC". Both Novosibirsk zone ids get a fixed Russian name; other zones use StandardName.
 		/// </summary>
-		internal static string Format(DateTimeOffset value) { TimeZoneInfo.ClearCachedData(); TimeZoneInfo zone = TimeZoneInfo.Local; DateTimeOffset local = TimeZoneInfo.ConvertTime(value, zone); int minutes = (int)local.Offset.TotalMinutes; string offset = minutes == 0 ? "UTC" : "UTC" + (minutes > 0 ? "+" : "-") + (Math.Abs(minutes) / 60).ToString("00") + ":" + (Math.Abs(minutes) % 60).ToString("00"); string name = zone.Id == "N. Central Asia Standard Time" || zone.Id == "Asia/Novosibirsk" ? "Новосибирск" : zone.StandardName; return local.ToString("dd.MM.yyyy HH:mm") + " (" + name + ", " + offset + ")"; }
+		internal static string Format(DateTimeOffset value) { TimeZoneInfo.ClearCachedData(); TimeZoneInfo zone = TimeZoneInfo.Local; DateTimeOffset local = TimeZoneInfo.ConvertTime(value, zone); int minutes = (int)local.Offset.TotalMinutes; string offset = minutes == 0 ? "UTC" : "UTC" + (minutes > 0 ? "+" : "-") + (Math.Abs(minutes) / 60).ToString("00") + ":" + (Math.Abs(minutes) % 60).ToString("00"); string name = zone.Id == "Novosibirsk Standard Time" || zone.Id == "Asia/Novosibirsk" ? "Новосибирск" : zone.StandardName; return local.ToString("dd.MM.yyyy HH:mm") + " (" + name + ", " + offset + ")"; }
 	}
 }

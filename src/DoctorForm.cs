@@ -274,7 +274,7 @@ namespace DorroLix {
         /// starts.
         /// </summary>
         private async Task<DoctorReport> Check() {
-            rows.Controls.Clear();
+            while (rows.Controls.Count > 0) rows.Controls[0].Dispose();
             return await (CheckOverride ?? new Func<bool, Action<DoctorCheck>, CancellationToken, Task<DoctorReport>>(doctor.CheckAsync))(connected(), AddRow, cancellation.Token);
         }
         /// <summary>
@@ -566,7 +566,7 @@ namespace DorroLix {
                     runReport.Message = incomplete ? "Состояние расширения обновлено. Остальные пункты проверки требуют внимания." : report.Connected ? "Компоненты и включение расширения проверены. Подписание документов не выполнялось." : "Компоненты и включение расширения проверены. Подключите носитель с PIN приложения для проверки ЭЦП.";
                     // Rebuilds the list from the updated checks; ShowReport then appends step rows
                     // and saves a new copy of the report.
-                    rows.Controls.Clear();
+                    while (rows.Controls.Count > 0) rows.Controls[0].Dispose();
                     foreach (var item in report.Checks) AddRow(item);
                     ShowReport(runReport);
                     Status(runReport.Message);

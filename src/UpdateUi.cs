@@ -30,10 +30,14 @@ namespace DorroLix {
 		/// </summary>
 		public void NotifyDefault(bool value) { Invalidate(); }
 		/// <summary>
-		/// A disabled or unselectable button does nothing. DialogResult is copied to the form after
-		/// the Click handlers run, which closes a modal form.
+		/// A disabled or unselectable button does nothing.
 		/// </summary>
-		public void PerformClick() { if (!Enabled || !CanSelect) { return; } OnClick(EventArgs.Empty); if (DialogResult != DialogResult.None) { Form form = FindForm(); if (form != null) { form.DialogResult = DialogResult; } } }
+		public void PerformClick() { if (!Enabled || !CanSelect) { return; } OnClick(EventArgs.Empty); }
+		/// <summary>
+		/// DialogResult is copied to the form after the Click handlers run, for a mouse click as for
+		/// PerformClick, which closes a modal form.
+		/// </summary>
+		protected override void OnClick(EventArgs e) { base.OnClick(e); if (DialogResult != DialogResult.None) { Form form = FindForm(); if (form != null) { form.DialogResult = DialogResult; } } }
 		/// <summary>
 		/// Enter clicks the focused button here and returns true, so the key goes no further.
 		/// </summary>

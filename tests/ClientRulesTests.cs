@@ -187,7 +187,7 @@ namespace DorroLix {
 
     public class TransportRulesTests {
         [Theory]
-        [InlineData(0, "", "", 2, true)]
+        [InlineData(0, "", "", 2, false)]
         [InlineData(1, "", "", 2, false)]
         [InlineData(0, "", "warning", 2, false)]
         [InlineData(0, "", "", 0, false)]

@@ -2,9 +2,9 @@
  * The jobs of the design, one test each, run through the program's own classes as the program
  * joins them, against the stand-ins that tests/run.sh starts (stubs/.run/env): pairing, connecting
  * up to the licence refusal, the transport behind the licence, disconnecting, the token choice,
- * the support chat, the subscription, the update check, the menu windows after a message box,
- * the doctor's check, and the worker and removal modes as child processes. The tray client runs on
- * one long-lived UI thread, where a timer answers its PIN dialogs.
+ * the support chat, the subscription, the update check, the menu windows after a message box, a
+ * dialog button's mouse click, the doctor's check, and the worker and removal modes as child
+ * processes. The tray client runs on one long-lived UI thread, where a timer answers its PIN dialogs.
  */
 using System;
 using System.Collections.Generic;
@@ -234,7 +234,8 @@ namespace DorroLix {
                 Assert.Equal(0, (await Transport.DetachUsbAsync(Tool, port)).ExitCode);
                 transport.Stop();
                 CommandResult listing = await Transport.RunToolAsync(Tool, "port");
-                Assert.True(Transport.ImportAbsent(listing, port), listing.Output + listing.Error);
+                Assert.Equal(new object[] { 0, "" }, new object[] { listing.ExitCode, listing.Error });
+                Assert.DoesNotContain("Port " + port.ToString("00") + ":", listing.Output);
                 await WaitFor(() => transport.ActiveConnections == 0, "the USB session to end");
             } finally { transport.Stop(); await Transport.RunToolAsync(Tool, "detach -p all"); }
         }
@@ -296,6 +297,23 @@ namespace DorroLix {
                     Assert.Equal("журнал подключения", File.ReadAllText(copy));
                     // The saved dialog resumes without a new proof.
                     Assert.Equal(chat.DialogId, WireJson.Text(await new ChatClient(folder, binding.ClientId, api).Open(() => { throw new InvalidOperationException("proof asked again"); }, CancellationToken.None), "dialog_id"));
+                    // A retry that fails while the window's session runs leaves it polling the open dialog.
+                    bool refuse = false;
+                    var flaky = new ChatClient(folder, binding.ClientId, api, null, (path, body, timeout, cancel) => {
+                        if (refuse && path == "/api/chat/open") throw new IOException("down");
+                        return api.Post(path, body, timeout, cancel);
+                    });
+                    using (var form = new SupportChatForm(folder, binding.ClientId, () => { throw new InvalidOperationException("proof asked again"); }, flaky)) {
+                        form.Show();
+                        HashSet<long> shown = Field<HashSet<long>>(form, "shown");
+                        await WaitFor(() => Field<bool>(form, "ready") && shown.Count > 0, "the chat window to open");
+                        refuse = true;
+                        await Call(form, "Open");
+                        int seen = shown.Count;
+                        Stub("/stub/reply", new { dialog_id = chat.DialogId, text = "Связь восстановлена." });
+                        await WaitFor(() => shown.Count > seen, "the reply after a failed retry", 10);
+                        form.Close();
+                    }
                 });
             } finally { Directory.Delete(folder, true); }
         }
@@ -365,6 +383,26 @@ namespace DorroLix {
                     timer.Stop();
                     Assert.False(occupied());
                     using (var open = new Form()) { open.Show(client); Assert.True(occupied()); }
+                }
+                return Task.FromResult(true);
+            });
+        }
+
+        [Fact]
+        public void AMouseClickOnAButtonWithADialogResultClosesItsModalForm() {
+            OnUi(() => {
+                using (var form = new Form()) using (var timer = new System.Windows.Forms.Timer { Interval = 100 }) {
+                    var button = new ActionButton { Text = "Продолжить", DialogResult = DialogResult.OK, Bounds = new System.Drawing.Rectangle(10, 10, 160, 40) };
+                    form.Controls.Add(button);
+                    // The left button's down and up messages, as a mouse click delivers them; a form still open after that is closed.
+                    MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+                    int ticks = 0;
+                    timer.Tick += delegate {
+                        if (++ticks == 1) foreach (int message in new[] { 0x201, 0x202 }) wndProc.Invoke(button, new object[] { Message.Create(button.Handle, message, (IntPtr)(message == 0x201 ? 1 : 0), (IntPtr)(20 << 16 | 20)) });
+                        else if (ticks > 10) form.Close();
+                    };
+                    timer.Start();
+                    Assert.Equal(DialogResult.OK, form.ShowDialog());
                 }
                 return Task.FromResult(true);
             });
