@@ -40,7 +40,7 @@ static class SupportSummary {
     return WireJson.Encode(result);
   }
   static string SafeId(string value) {
-    return new[] { "browser", "browser-host", "browser-runtime", "card", "certificates", "connection", "containers", "csp", "csp-runtime", "device", "driver", "extension", "license", "network", "report-save", "result-", "service", "stale-context", "system" }.Contains(value) || (value ?? "").StartsWith("result-", StringComparison.Ordinal) ? value : "unknown";
+    return new[] { "browser", "browser-host", "browser-runtime", "card", "certificates", "connection", "containers", "csp", "csp-runtime", "device", "driver", "extension", "license", "network", "report-save", "service", "stale-context", "system" }.Contains(value) || (value ?? "").StartsWith("result-", StringComparison.Ordinal) ? value : "unknown";
   }
   static string SafeState(string value) {
     return new[] { "ok", "error", "warning" }.Contains(value) ? value : "unknown";
