@@ -135,7 +135,7 @@ namespace DorroLix {
     private static bool ImportedUsb() {
       try {
         return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
-          .Any(c => c.LocalEndPoint.Port == 3241 && c.State == TcpState.Established);
+          .Any(c => c.LocalEndPoint.Port == Transport.LocalPort && c.State == TcpState.Established);
       } catch { return false; }
     }
     /// <summary>

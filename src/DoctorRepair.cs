@@ -197,7 +197,7 @@ namespace DorroLix {
    if(plan.Actions.SequenceEqual(new[]{"recover-hung-card"})){ CheckHungImport(plan); return; }
    // Any established connection on local port 3241 blocks every other system change until that
    // connection ends.
-   if(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c=>c.LocalEndPoint.Port==3241 && c.State==TcpState.Established)) throw new IOException("USB-подключение ещё используется. Системное восстановление отложено.");
+   if(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c=>c.LocalEndPoint.Port==Transport.LocalPort && c.State==TcpState.Established)) throw new IOException("USB-подключение ещё используется. Системное восстановление отложено.");
    // This only applies while the service is running (state 4). A busy card or probe code
    // 0x8010000B blocks the change. A probe that times out or fails blocks it only when a
    // smart-card reader is present, because then other cards cannot be confirmed idle.
@@ -248,7 +248,7 @@ namespace DorroLix {
      // The local port sits at offset 8 in network byte order, so its two low bytes are swapped;
      // for example 0xA90C becomes 0x0CA9, which is 3241. Row state 5 means established, and the
      // owning process id is at offset 20.
-     port=(port&255)<<8 | ((port>>8)&255); if(port==3241 && Marshal.ReadInt32(row)==5) owners.Add(Marshal.ReadInt32(row,20)); }
+     port=(port&255)<<8 | ((port>>8)&255); if(port==Transport.LocalPort && Marshal.ReadInt32(row)==5) owners.Add(Marshal.ReadInt32(row,20)); }
     return owners; } finally{ Marshal.FreeHGlobal(table); } }
   /// <summary>
   /// Returns 0 on success, 1 when a failure is recorded in result.json, and 2 when result.json
