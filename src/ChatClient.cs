@@ -113,7 +113,7 @@ sealed class ChatClient {
     if (!value.TryGetValue(key, out raw) || !(raw is IEnumerable)) return Enumerable.Empty<Dictionary<string, object>>();
     // JavaScriptSerializer materialises object collections as object[], so
     // the rows are filtered by type.
-    return ((IEnumerable)raw).Cast<object>().OfType<Dictionary<string, object>>();
+    return ((IEnumerable)raw).OfType<Dictionary<string, object>>();
   }
   /// <summary>
   /// after carries LastId so the server can return only newer messages; wait is how long the server

@@ -271,7 +271,7 @@ namespace DorroLix
             object raw;
             if (!manifest.TryGetValue("allowed_origins",out raw) || !(raw is IEnumerable) || raw is string) return false;
             // Entries in the allow-list that are not strings are silently dropped.
-            string[] allowed = ((IEnumerable)raw).Cast<object>().OfType<string>().ToArray();
+            string[] allowed = ((IEnumerable)raw).OfType<string>().ToArray();
             // When enabled IDs are known, every one of them must be a known ID
             // present in the allow-list.
             string[] claims = (enabledIds ?? Enumerable.Empty<string>()).Distinct().ToArray();

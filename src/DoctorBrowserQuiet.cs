@@ -294,7 +294,7 @@ namespace DorroLix
         /// encoding does not depend on insertion order. Example: {"b":1,"a":2} and {"a":2,"b":1}
         /// give the same hash.
         /// </summary>
-        private static object Canonical(object value) { var map = value as System.Collections.Generic.Dictionary<string, object>; if (map != null) return new System.Collections.Generic.SortedDictionary<string, object>(System.Linq.Enumerable.ToDictionary(map, item => item.Key, item => Canonical(item.Value)), StringComparer.Ordinal); var list = value as System.Collections.IEnumerable; return list != null && !(value is string) ? (object)System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<object>(list), Canonical)) : value; }
+        private static object Canonical(object value) { var map = value as System.Collections.Generic.Dictionary<string, object>; if (map != null) return new System.Collections.Generic.SortedDictionary<string, object>(System.Linq.Enumerable.ToDictionary(map, item => item.Key, item => Canonical(item.Value)), StringComparer.Ordinal); var list = value as System.Collections.IEnumerable; return list != null && !(value is string) ? System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<object>(list), Canonical)) : value; }
         /// <summary>
         /// This hash is the handshake token: the helper writes only while the owner's current
         /// policy still hashes to the value computed here before the change.
