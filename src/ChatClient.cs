@@ -43,11 +43,11 @@ sealed class ChatStorage {
   readonly string path;
   readonly Func<byte[], byte[]> protect;
   readonly Func<byte[], byte[]> unprotect;
-  public ChatStorage(string directory, Func<byte[], byte[]> encode = null,
-      Func<byte[], byte[]> decode = null) {
+  public ChatStorage(string directory, Func<byte[], byte[]> protect = null,
+      Func<byte[], byte[]> unprotect = null) {
     path = Path.Combine(directory, "support-chat.dat");
-    protect = encode ?? (data => ProtectedData.Protect(data, null, DataProtectionScope.CurrentUser));
-    unprotect = decode ?? (data => ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser));
+    this.protect = protect ?? (data => ProtectedData.Protect(data, null, DataProtectionScope.CurrentUser));
+    this.unprotect = unprotect ?? (data => ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser));
   }
   /// <summary>
   /// A missing file, or one for another client id, another schema or more than 50 pending messages,
@@ -194,7 +194,7 @@ sealed class ChatClient {
         state.Pending.Add(pending);
       }
       dialog = state.DialogId; token = state.Token;
-      // Preserve a manual outcome unknown if the process is terminated.
+      // Saved before the send, so a message with an unknown outcome survives a terminated process.
       storage.Save(state);
     }
     // Without an open dialog the message still stays saved as pending for a later retry.

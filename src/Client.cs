@@ -77,24 +77,24 @@ namespace DorroLix {
         DoctorBrowser.SelectedKind = args[4]; Environment.ExitCode = DoctorProbe.Run(args[1], args[2]); return;
       }
       if (args.Length == 5 && args[0] == "--doctor-session") {
-        int timeout;
-        long generation;
-        // Both the timeout and the generation must parse, or the session exits with 2 without
+        int ownerId;
+        long started;
+        // Both the owner id and its start ticks must parse, or the session exits with 2 without
         // starting.
-        if (int.TryParse(args[2], out timeout) && long.TryParse(args[3], out generation)) {
-          Environment.ExitCode = DoctorElevation.Serve(args[1], timeout, generation, args[4]);
+        if (int.TryParse(args[2], out ownerId) && long.TryParse(args[3], out started)) {
+          Environment.ExitCode = DoctorElevation.Serve(args[1], ownerId, started, args[4]);
         } else Environment.ExitCode = 2;
         return;
       }
       // This four-argument check has to come before the generic three-argument worker below,
-      // because it also validates the timeout.
+      // because it also validates the owner process id.
       if ((args.Length == 4 && args[0] == "--doctor-worker"
            && (args[1] == "reset-card" || args[1] == "install-certificates"))) {
-        int timeout;
-        // A timeout that does not parse or is below 5 seconds returns at once, leaving the exit
+        int ownerProcess;
+        // An owner process id that does not parse or is below 5 returns at once, leaving the exit
         // code unset.
-        if (!int.TryParse(args[3], out timeout) || timeout < 5) return;
-        Environment.ExitCode = DoctorProbe.Run(args[1], args[2], timeout); return;
+        if (!int.TryParse(args[3], out ownerProcess) || ownerProcess < 5) return;
+        Environment.ExitCode = DoctorProbe.Run(args[1], args[2], ownerProcess); return;
       }
       if (args.Length == 3 && args[0] == "--doctor-worker") {
         Environment.ExitCode = DoctorProbe.Run(args[1], args[2]); return;
@@ -111,7 +111,7 @@ namespace DorroLix {
       // this session already holds it.
       using (var mutex = new Mutex(true, "Local\\DorroLixClient", out created)) {
         using (var openNotice = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\DorroLixClient.Open")) {
-          using (EventWaitHandle lingerControl = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\DorroLixClient.ExitIfIdle")) {
+          using (EventWaitHandle exitIfIdle = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\DorroLixClient.ExitIfIdle")) {
             // Both named events exist before this check, so a second instance can signal the
             // running one to open and then exit without taking over.
             if (!created) { openNotice.Set(); return; }
@@ -120,7 +120,7 @@ namespace DorroLix {
               Application.SetCompatibleTextRenderingDefault(false);
               // Application.Run without a form keeps the message loop alive until the tray form
               // ends it; ReleaseMutex is reached only by the owning first instance.
-              using (new ClientForm(Path.GetDirectoryName(typeof(Program).Assembly.Location), openNotice, lingerControl)) Application.Run();
+              using (new ClientForm(Path.GetDirectoryName(typeof(Program).Assembly.Location), openNotice, exitIfIdle)) Application.Run();
             } catch (Exception ex) {
               MessageBox.Show(ex.Message, "Ключер", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             } finally { mutex.ReleaseMutex(); }

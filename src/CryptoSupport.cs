@@ -74,20 +74,20 @@ namespace DorroLix
         const string Unavailable = "Windows Hello недоступен на этом компьютере. Используйте PIN приложения.";
         IntPtr provider, key;
 
-        public static HelloSigner Open(TokenBinding b)
+        public static HelloSigner Open(TokenBinding binding)
         {
             HelloSigner result = new HelloSigner();
             try
             {
                 if (Environment.OSVersion.Platform != PlatformID.Win32NT || NCryptOpenStorageProvider(out result.provider, "Microsoft Passport Key Storage Provider", 0) != 0)
                     throw new IOException(Unavailable);
-                if (string.IsNullOrEmpty(b.CredentialName) || NCryptOpenKey(result.provider, out result.key, b.CredentialName, 0, 0) != 0)
+                if (string.IsNullOrEmpty(binding.CredentialName) || NCryptOpenKey(result.provider, out result.key, binding.CredentialName, 0, 0) != 0)
                     throw new IOException("Ключ Windows Hello для этого устройства не найден. Используйте PIN приложения.");
                 int size;
                 byte[] blob = null;
                 if (NCryptExportKey(result.key, IntPtr.Zero, "RSAPUBLICBLOB", IntPtr.Zero, null, 0, out size, 0) != 0 ||
                     NCryptExportKey(result.key, IntPtr.Zero, "RSAPUBLICBLOB", IntPtr.Zero, blob = new byte[size], size, out size, 0) != 0 ||
-                    Convert.ToBase64String(blob, 0, size) != b.PublicKey)
+                    Convert.ToBase64String(blob, 0, size) != binding.PublicKey)
                     throw new IOException("Ключ Windows Hello не соответствует привязке устройства. Используйте PIN приложения.");
                 return result;
             }

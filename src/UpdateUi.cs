@@ -107,16 +107,16 @@ namespace DorroLix {
 		public SettingsButton() { AccessibleName = "Настройки"; }
 		protected override void OnPaint(PaintEventArgs e) {
 			// The gear's outer radius is 27% of the smaller side; the hover disc is 90% of it.
-			Graphics shape = e.Graphics; shape.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias; float diameter = Math.Min(Width, Height), centerX = Width / 2f, centerY = Height / 2f, radius = diameter * .27f;
-			if (Hover && Enabled) { using (SolidBrush fill = new SolidBrush(Theme.Border)) shape.FillEllipse(fill, centerX - diameter * .45f, centerY - diameter * .45f, diameter * .9f, diameter * .9f); }
+			Graphics graphics = e.Graphics; graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias; float diameter = Math.Min(Width, Height), centerX = Width / 2f, centerY = Height / 2f, radius = diameter * .27f;
+			if (Hover && Enabled) { using (SolidBrush fill = new SolidBrush(Theme.Border)) graphics.FillEllipse(fill, centerX - diameter * .45f, centerY - diameter * .45f, diameter * .9f, diameter * .9f); }
 			PointF[] teeth = new PointF[32];
 			// The 32 points sit 11.25° apart, offset half a step. Indices with i % 4 of 1 or 2
 			// reach full radius and the rest 74%, giving 8 teeth of two outer points each.
 			for (int i = 0; i < teeth.Length; i++) { double angle = (i + .5) * Math.PI / 16; float reach = i % 4 == 1 || i % 4 == 2 ? radius : radius * .74f; teeth[i] = new PointF(centerX + (float)Math.Cos(angle) * reach, centerY + (float)Math.Sin(angle) * reach); }
 			// Pen width scales with size but never drops below 1.5; the centre hole is 32% of the
 			// gear radius.
-			using (Pen pen = new Pen(Enabled ? Theme.Ink : Theme.Muted, Math.Max(1.5f, diameter * .045f))) { pen.LineJoin = System.Drawing.Drawing2D.LineJoin.Round; shape.DrawPolygon(pen, teeth); shape.DrawEllipse(pen, centerX - radius * .32f, centerY - radius * .32f, radius * .64f, radius * .64f); }
-			if (Focused && ShowFocusCues) { ControlPaint.DrawFocusRectangle(shape, new Rectangle(2, 2, Width - 4, Height - 4)); }
+			using (Pen pen = new Pen(Enabled ? Theme.Ink : Theme.Muted, Math.Max(1.5f, diameter * .045f))) { pen.LineJoin = System.Drawing.Drawing2D.LineJoin.Round; graphics.DrawPolygon(pen, teeth); graphics.DrawEllipse(pen, centerX - radius * .32f, centerY - radius * .32f, radius * .64f, radius * .64f); }
+			if (Focused && ShowFocusCues) { ControlPaint.DrawFocusRectangle(graphics, new Rectangle(2, 2, Width - 4, Height - 4)); }
 		}
 	}
 	internal sealed class PinWindowButton : PaintedButton {
@@ -125,16 +125,16 @@ namespace DorroLix {
 		/// </summary>
 		private bool pinned; public bool Pinned { get { return pinned; } set { pinned = value; AccessibleName = value ? "Открепить окно" : "Закрепить окно"; Invalidate(); } }
 		protected override void OnPaint(PaintEventArgs e) {
-			Graphics shape = e.Graphics; shape.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias; float diameter = Math.Min(Width, Height);
-			if (Pinned || Hover) { using (SolidBrush fill = new SolidBrush(Pinned ? Theme.Pale : Theme.Border)) shape.FillEllipse(fill, (Width - diameter * .9f) / 2, (Height - diameter * .9f) / 2, diameter * .9f, diameter * .9f); }
+			Graphics graphics = e.Graphics; graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias; float diameter = Math.Min(Width, Height);
+			if (Pinned || Hover) { using (SolidBrush fill = new SolidBrush(Pinned ? Theme.Pale : Theme.Border)) graphics.FillEllipse(fill, (Width - diameter * .9f) / 2, (Height - diameter * .9f) / 2, diameter * .9f, diameter * .9f); }
 			// The pin is drawn in a 36-unit box centred on the origin, so a 28-pixel button scales
 			// by about 0.78. An unpinned pin is tilted 35°. Save and Restore reset the transform
 			// so the focus rectangle uses pixels.
-			System.Drawing.Drawing2D.GraphicsState state = shape.Save(); shape.TranslateTransform(Width / 2f, Height / 2f); shape.ScaleTransform(diameter / 36f, diameter / 36f); if (!Pinned) { shape.RotateTransform(35); }
+			System.Drawing.Drawing2D.GraphicsState state = graphics.Save(); graphics.TranslateTransform(Width / 2f, Height / 2f); graphics.ScaleTransform(diameter / 36f, diameter / 36f); if (!Pinned) { graphics.RotateTransform(35); }
 			// The 1.8 pen width is in box units, so the stroke scales with the button.
-			using (Pen pen = new Pen(Enabled ? (Pinned ? Theme.Accent : Theme.Ink) : Theme.Muted, 1.8f)) { pen.LineJoin = System.Drawing.Drawing2D.LineJoin.Round; shape.DrawPolygon(pen, new PointF[] { new PointF(-5, -9), new PointF(5, -9), new PointF(5, -6), new PointF(3, -6), new PointF(3, -2), new PointF(6, 1), new PointF(-6, 1), new PointF(-3, -2), new PointF(-3, -6), new PointF(-5, -6) }); shape.DrawLine(pen, 0, 1, 0, 10); }
-			shape.Restore(state);
-			if (Focused && ShowFocusCues) { ControlPaint.DrawFocusRectangle(shape, new Rectangle(2, 2, Width - 4, Height - 4)); }
+			using (Pen pen = new Pen(Enabled ? (Pinned ? Theme.Accent : Theme.Ink) : Theme.Muted, 1.8f)) { pen.LineJoin = System.Drawing.Drawing2D.LineJoin.Round; graphics.DrawPolygon(pen, new PointF[] { new PointF(-5, -9), new PointF(5, -9), new PointF(5, -6), new PointF(3, -6), new PointF(3, -2), new PointF(6, 1), new PointF(-6, 1), new PointF(-3, -2), new PointF(-3, -6), new PointF(-5, -6) }); graphics.DrawLine(pen, 0, 1, 0, 10); }
+			graphics.Restore(state);
+			if (Focused && ShowFocusCues) { ControlPaint.DrawFocusRectangle(graphics, new Rectangle(2, 2, Width - 4, Height - 4)); }
 		}
 	}
 }
