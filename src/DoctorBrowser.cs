@@ -168,7 +168,7 @@ namespace DorroLix
             string name = DoctorBrowserCatalog.Name(kind);
             // Firefox extension state cannot be inferred from filesystem
             // presence: profiles/AddonStartup can reflect installation without
-            // disabling, quarantine, or policy lock. The explicit status lane owns
+            // disabling, quarantine, or policy lock. DoctorFirefox.Snapshot owns
             // this proof; ordinary diagnosis must not report false confidence.
             if (kind == "firefox") return DoctorFirefox.Snapshot();
             // Doubles as the success result: the code below mutates this same dictionary instead
@@ -192,15 +192,15 @@ namespace DorroLix
             var rows = new List<Dictionary<string,object>>();
             // For "yandex" the two preference file names are swapped, so settings are still looked
             // up in the preferred file first.
-            var secure = Read(Path.Combine(dir, kind == "yandex" ? "Preferences" : "Secure Preferences"));
-            var plain = Read(Path.Combine(dir, kind == "yandex" ? "Secure Preferences" : "Preferences"));
-            var a = Child(Child(secure,"extensions"),"settings"); var b = Child(Child(plain,"extensions"),"settings");
+            var preferred = Read(Path.Combine(dir, kind == "yandex" ? "Preferences" : "Secure Preferences"));
+            var fallback = Read(Path.Combine(dir, kind == "yandex" ? "Secure Preferences" : "Preferences"));
+            var preferredSettings = Child(Child(preferred,"extensions"),"settings"); var fallbackSettings = Child(Child(fallback,"extensions"),"settings");
             foreach (string id in Ids)
             {
                 // A settings entry in the first file wins over the second. An Extensions/<id>
                 // directory alone marks a row installed but not registered, and Enabled(null) then
                 // reports it disabled.
-                var item = Child(a,id) ?? Child(b,id); bool disk = Directory.Exists(Path.Combine(dir,"Extensions",id));
+                var item = Child(preferredSettings,id) ?? Child(fallbackSettings,id); bool disk = Directory.Exists(Path.Combine(dir,"Extensions",id));
                 rows.Add(new Dictionary<string,object>{{"id",id},{"installed",item != null || disk},{"registered",item != null},{"enabled",Enabled(item)}});
             }
             result["extensions"] = rows;
@@ -233,7 +233,7 @@ namespace DorroLix
         {
             foreach (RegistryHive hive in new[]{RegistryHive.CurrentUser,RegistryHive.LocalMachine})
             foreach (RegistryView view in new[]{RegistryView.Registry32,RegistryView.Registry64})
-            foreach (string root in NativeHostRoots(kind)) using (var b = RegistryKey.OpenBaseKey(hive, view)) using (var key = b.OpenSubKey(root + @"\NativeMessagingHosts\ru.cryptopro.nmcades")) {
+            foreach (string root in NativeHostRoots(kind)) using (var baseKey = RegistryKey.OpenBaseKey(hive, view)) using (var key = baseKey.OpenSubKey(root + @"\NativeMessagingHosts\ru.cryptopro.nmcades")) {
                 if (key == null) continue;
                 object value = key.GetValue("");
                 if (!(value is string)) return false;
@@ -296,7 +296,7 @@ namespace DorroLix
             // The "yandex" and "opera" kinds expect OperaId but also accept ModernId, as the next
             // line shows.
             string expected = kind == "firefox" ? "ru.cryptopro.nmcades@cryptopro.ru" : kind == "opera" || kind == "yandex" ? OperaId : ModernId;
-            bool any = rows.Any(r => (DoctorData.Text(r,"id","") == expected || ((kind == "yandex" || kind == "opera") && DoctorData.Text(r,"id","") == ModernId)) && DoctorData.Flag(r,"enabled"));
+            bool expectedEnabled = rows.Any(r => (DoctorData.Text(r,"id","") == expected || ((kind == "yandex" || kind == "opera") && DoctorData.Text(r,"id","") == ModernId)) && DoctorData.Flag(r,"enabled"));
             // This counts every enabled row, including IDs other than the expected one, so any
             // second enabled variant downgrades the result to a warning.
             int enabledCount = rows.Count(r => DoctorData.Flag(r,"enabled"));
@@ -306,7 +306,7 @@ namespace DorroLix
             // For example, a "chrome" profile with only ModernId enabled gives "ok", and one with
             // ModernId and LegacyId both enabled gives "warning". A "gost" profile with exactly
             // that pair gives "ok".
-            if (any) return new DoctorCheck("extension","Расширение браузера",enabledCount>1 && !both?"warning":"ok",name + ": " + (both ? "включены два официальных варианта КриптоПро, которые поставляются производителем браузера. Обмен со страницей сайта отдельно не проверялся." : enabledCount>1 ? "включено несколько вариантов расширения КриптоПро; совместимость с конкретным сайтом не подтверждена." : "расширение КриптоПро установлено и включено в последнем используемом профиле. Обмен со страницей сайта отдельно не проверялся."),null);
+            if (expectedEnabled) return new DoctorCheck("extension","Расширение браузера",enabledCount>1 && !both?"warning":"ok",name + ": " + (both ? "включены два официальных варианта КриптоПро, которые поставляются производителем браузера. Обмен со страницей сайта отдельно не проверялся." : enabledCount>1 ? "включено несколько вариантов расширения КриптоПро; совместимость с конкретным сайтом не подтверждена." : "расширение КриптоПро установлено и включено в последнем используемом профиле. Обмен со страницей сайта отдельно не проверялся."),null);
             bool installed = rows.Any(r => (DoctorData.Text(r,"id","") == expected || ((kind == "yandex" || kind == "opera") && DoctorData.Text(r,"id","") == ModernId)) && DoctorData.Flag(r,"installed"));
             // The repair action is "activate-browser-extension" when an expected ID is installed
             // but disabled, and "install-browser-extension" otherwise.

@@ -386,8 +386,8 @@ namespace DorroLix
         /// </summary>
         private static string FirefoxSourceForOwner(string ownerSid) {
             if (!DoctorRepair.ValidOwner(ownerSid)) throw new System.IO.IOException("Не определён владелец локального пакета Firefox.");
-            using (var lists = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
-            using (var profile = lists.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\ProfileList\" + ownerSid)) {
+            using (var machine = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
+            using (var profile = machine.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\ProfileList\" + ownerSid)) {
                 // The profile path must start with a drive letter, contain no CR, LF, NUL or '%',
                 // and already be a full path, so no environment expansion or relative segment is
                 // followed.

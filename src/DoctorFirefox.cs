@@ -95,10 +95,10 @@ namespace DorroLix {
         /// </summary>
         internal static bool ValidNativeManifest(Dictionary<string, object> manifest, string file, Func<string,bool> exists) {
             if (manifest == null || DoctorData.Text(manifest, "name", "") != "ru.cryptopro.nmcades" || DoctorData.Text(manifest, "type", "") != "stdio") return false;
-            string manifestPath = DoctorData.Text(manifest, "path", "");
-            if (string.IsNullOrWhiteSpace(manifestPath)) return false;
-            if (!Path.IsPathRooted(manifestPath)) manifestPath = Path.Combine(Path.GetDirectoryName(file), manifestPath);
-            if (manifestPath.StartsWith("\\\\") || !exists(manifestPath)) return false;
+            string hostPath = DoctorData.Text(manifest, "path", "");
+            if (string.IsNullOrWhiteSpace(hostPath)) return false;
+            if (!Path.IsPathRooted(hostPath)) hostPath = Path.Combine(Path.GetDirectoryName(file), hostPath);
+            if (hostPath.StartsWith("\\\\") || !exists(hostPath)) return false;
             object raw;
             // Strings are excluded because a string is itself IEnumerable of characters.
             if (manifest.TryGetValue("allowed_extensions", out raw) && raw is System.Collections.IEnumerable && !(raw is string)) return System.Linq.Enumerable.Cast<object>((System.Collections.IEnumerable)raw).Any(id => id is string && (string)id == Id);

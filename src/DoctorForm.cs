@@ -183,13 +183,13 @@ namespace DorroLix {
         private int StateTextHeight(int width) {
             var size = new Size(Math.Max(1, width - state.Padding.Horizontal), int.MaxValue);
             var flags = TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak;
-            int text;
+            int textHeight;
             if (state.IsHandleCreated) {
                 using (var graphics = state.CreateGraphics())
-                    text = TextRenderer.MeasureText(graphics, state.Text, state.Font, size, flags).Height;
+                    textHeight = TextRenderer.MeasureText(graphics, state.Text, state.Font, size, flags).Height;
             }
-            else text = TextRenderer.MeasureText(state.Text, state.Font, size, flags).Height;
-            return Math.Max(state.Font.Height, text) + state.Padding.Vertical + 2;
+            else textHeight = TextRenderer.MeasureText(state.Text, state.Font, size, flags).Height;
+            return Math.Max(state.Font.Height, textHeight) + state.Padding.Vertical + 2;
         }
 
         /// <summary>
@@ -262,10 +262,10 @@ namespace DorroLix {
         /// px padding on each side), then adds one font line and 14 px. Example: measured 40 with
         /// font height 18 gives 72.
         /// </summary>
-        private void SizeRow(Label text) {
+        private void SizeRow(Label label) {
             int width = Math.Max(320, rows.ClientSize.Width - 44);
-            text.Width = width;
-            text.Height = Math.Max(text.GetPreferredSize(new Size(width, 0)).Height, TextRenderer.MeasureText(text.Text, text.Font, new Size(width - 6, int.MaxValue), TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height) + text.Font.Height + 14;
+            label.Width = width;
+            label.Height = Math.Max(label.GetPreferredSize(new Size(width, 0)).Height, TextRenderer.MeasureText(label.Text, label.Font, new Size(width - 6, int.MaxValue), TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height) + label.Font.Height + 14;
         }
 
         /// <summary>

@@ -192,9 +192,9 @@ namespace DorroLix
 
         /// <summary>
         /// WinVerifyTrust must accept the Authenticode signature. A thumbprint pins the signer
-        /// certificate; with crypto set the signer must be CRYPTO-PRO.
+        /// certificate; with cryptoPro set the signer must be CRYPTO-PRO.
         /// </summary>
-        internal static void CheckSignature(string path, string thumbprint, bool crypto)
+        internal static void CheckSignature(string path, string thumbprint, bool cryptoPro)
         {
             string full = Path.GetFullPath(path);
             Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
@@ -213,7 +213,7 @@ namespace DorroLix
             try { signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(full)); }
             catch (CryptographicException) { throw new IOException("Не удалось прочитать сертификат подписи файла «" + Path.GetFileName(full) + "»."); }
             if (thumbprint != null && !string.Equals(signer.Thumbprint, thumbprint.Replace(" ", ""), StringComparison.OrdinalIgnoreCase)) throw new IOException("Файл «" + Path.GetFileName(full) + "» подписан не ожидаемым сертификатом.");
-            if (crypto && signer.Subject.IndexOf("CRYPTO-PRO", StringComparison.OrdinalIgnoreCase) < 0 && signer.Subject.IndexOf("КРИПТО-ПРО", StringComparison.OrdinalIgnoreCase) < 0) throw new IOException("Файл «" + Path.GetFileName(full) + "» подписан не компанией КРИПТО-ПРО.");
+            if (cryptoPro && signer.Subject.IndexOf("CRYPTO-PRO", StringComparison.OrdinalIgnoreCase) < 0 && signer.Subject.IndexOf("КРИПТО-ПРО", StringComparison.OrdinalIgnoreCase) < 0) throw new IOException("Файл «" + Path.GetFileName(full) + "» подписан не компанией КРИПТО-ПРО.");
         }
 
         /// <summary>
@@ -279,7 +279,7 @@ namespace DorroLix
     /// </summary>
     internal static class DoctorDriverRemoval
     {
-        private static int Command(DoctorRepairResult result, string file, string arguments)
+        private static int RunCommand(DoctorRepairResult result, string file, string arguments)
         {
             using (Process process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, CreateNoWindow = true }))
             {
@@ -302,13 +302,13 @@ namespace DorroLix
                 string system = Environment.GetFolderPath(Environment.SpecialFolder.System);
                 foreach (string inf in Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF"), "oem*.inf").Where(file => File.ReadAllText(file).IndexOf("usbip2_ude", StringComparison.OrdinalIgnoreCase) >= 0))
                 {
-                    int code = Command(result, Path.Combine(system, "pnputil.exe"), "/delete-driver " + Path.GetFileName(inf) + " /uninstall /force");
+                    int code = RunCommand(result, Path.Combine(system, "pnputil.exe"), "/delete-driver " + Path.GetFileName(inf) + " /uninstall /force");
                     if (code == 3010) result.Reboot = true;
                     else if (code != 0) throw new IOException("Windows не удалила пакет драйвера USB/IP (код " + code + ").");
                 }
-                int service = Command(result, Path.Combine(system, "sc.exe"), "delete usbip2_ude");
-                if (service == 1072) result.Reboot = true;
-                else if (service != 0 && service != 1060) throw new IOException("Windows не удалила службу драйвера USB/IP (код " + service + ").");
+                int serviceExit = RunCommand(result, Path.Combine(system, "sc.exe"), "delete usbip2_ude");
+                if (serviceExit == 1072) result.Reboot = true;
+                else if (serviceExit != 0 && serviceExit != 1060) throw new IOException("Windows не удалила службу драйвера USB/IP (код " + serviceExit + ").");
                 result.Success = true;
                 result.Message = result.Reboot ? "Драйвер USB/IP удалён. Для завершения нужна перезагрузка Windows." : "Драйвер USB/IP удалён.";
             }

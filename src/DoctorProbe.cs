@@ -222,8 +222,8 @@ namespace DorroLix
         /// </summary>
         private static Dictionary<string, object> ResetCard(int owner)
         {
-            using (Process current = Process.GetProcessById(owner))
-                if (current.SessionId != Process.GetCurrentProcess().SessionId || !string.Equals(current.MainModule.FileName, typeof(Program).Assembly.Location, StringComparison.OrdinalIgnoreCase) || !DoctorRepair.CurrentUserOwns(current))
+            using (Process ownerProcess = Process.GetProcessById(owner))
+                if (ownerProcess.SessionId != Process.GetCurrentProcess().SessionId || !string.Equals(ownerProcess.MainModule.FileName, typeof(Program).Assembly.Location, StringComparison.OrdinalIgnoreCase) || !DoctorRepair.CurrentUserOwns(ownerProcess))
                     throw new IOException("Восстановление карты доступно только из собственного подключённого клиента.");
             if (!DoctorRepair.OwnHungImport(true, DoctorNative.Devices(), DoctorRepair.TcpOwners(), owner)) throw new IOException("Другой носитель или владелец USB: сброс карты запрещён.");
             Dictionary<string, object> before = CardState();
@@ -260,15 +260,15 @@ namespace DorroLix
             HashSet<string> errorCodes = new HashSet<string>();
             // Provider indexes are enumerated until CryptEnumProviders fails, with 128 as an upper
             // bound.
-            for (uint type = 0; type < 128; type++)
+            for (uint providerIndex = 0; providerIndex < 128; providerIndex++)
             {
                 uint providerType = 0, nameLength = 0;
                 // The first call only gets the name length. A length of zero or over 8192 skips
                 // that index instead of ending the loop.
-                if (!DoctorNative.CryptEnumProviders(type, IntPtr.Zero, 0, ref providerType, null, ref nameLength)) break;
+                if (!DoctorNative.CryptEnumProviders(providerIndex, IntPtr.Zero, 0, ref providerType, null, ref nameLength)) break;
                 if (nameLength == 0 || nameLength > 8192) continue;
                 StringBuilder providerName = new StringBuilder((int)nameLength);
-                if (!DoctorNative.CryptEnumProviders(type, IntPtr.Zero, 0, ref providerType, providerName, ref nameLength) || providerName.ToString().IndexOf("Crypto-Pro", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                if (!DoctorNative.CryptEnumProviders(providerIndex, IntPtr.Zero, 0, ref providerType, providerName, ref nameLength) || providerName.ToString().IndexOf("Crypto-Pro", StringComparison.OrdinalIgnoreCase) < 0) continue;
                 // Only providers whose name contains Crypto-Pro and whose type is 75, 80 or 81 are
                 // opened.
                 if (providerType != 75 && providerType != 80 && providerType != 81) continue;

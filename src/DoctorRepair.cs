@@ -78,7 +78,7 @@ namespace DorroLix {
    // full-control rules below apply: the current user, Administrators and LocalSystem, each
    // inherited by subfolders and files.
    sec.SetAccessRuleProtection(true,false); var user=WindowsIdentity.GetCurrent().User; sec.SetOwner(user);
-   foreach(var id2 in new[]{user,new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null),new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null)}) sec.AddAccessRule(new FileSystemAccessRule(id2,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));
+   foreach(var sid in new[]{user,new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null),new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null)}) sec.AddAccessRule(new FileSystemAccessRule(sid,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));
    Directory.SetAccessControl(directory,sec); return directory; }catch{ CleanupWorkspace(id); throw; } }
   /// <summary>
   /// Best effort: every error, including a bad id or a link on the path, is swallowed, so callers
@@ -202,8 +202,8 @@ namespace DorroLix {
    // 0x8010000B blocks the change. A probe that times out or fails blocks it only when a
    // smart-card reader is present, because then other cards cannot be confirmed idle.
    if(DoctorNative.ServiceState("SCardSvr")==4){ WorkplaceDoctor probe=new WorkplaceDoctor(Path.GetDirectoryName(typeof(Program).Assembly.Location)); var card=probe.Probe("card",8,CancellationToken.None); String probeCode=DoctorData.Text(card,"code",""); if(DoctorData.Flag(card,"busy") || probeCode=="0x8010000B") throw new IOException("Карта используется другим приложением. Завершите работу с ней перед восстановлением."); if(probeCode=="timeout" || probeCode=="worker_failed" || probeCode=="probe_failed") { if(DoctorNative.Devices().Any(d=>DoctorData.Text(d,"class","")=="SmartCardReader")) throw new IOException("Не удалось убедиться, что другие карты свободны. Автоматическое изменение служб отложено; сохраните работу и перезагрузите Windows."); } } }
-  internal static bool OwnHungImport(bool timeout,IEnumerable<Dictionary<string,object>> devices,IEnumerable<int> owners,int owner){
-   return timeout && OwnSingleImport(devices,owners,owner); }
+  internal static bool OwnHungImport(bool hung,IEnumerable<Dictionary<string,object>> devices,IEnumerable<int> owners,int owner){
+   return hung && OwnSingleImport(devices,owners,owner); }
   internal static bool OwnSingleImport(IEnumerable<Dictionary<string,object>> devices,IEnumerable<int> owners,int owner){
    var readers=devices.Where(d=>DoctorData.Text(d,"class","")=="SmartCardReader").ToArray(); var owned=owners.Distinct().ToArray();
    // Requires exactly one reader, flagged rutoken, and all port-3241 connection owners to collapse
@@ -322,9 +322,9 @@ namespace DorroLix {
    if(manager==IntPtr.Zero) throw new IOException("Не удалось открыть диспетчер служб.");
    try { IntPtr service=DoctorNative.OpenService(manager,"SCardSvr",0x0004|0x0010|0x0020); if(service==IntPtr.Zero) throw new IOException("Нет доступа к управлению службой смарт-карт.");
     try{ trace("initial service state="+current);
-     if(current==4) { ServiceStatus unused; const uint serviceControlStop=0x00000001;
-      bool accepted=ControlService(service,serviceControlStop,out unused); int stopError=accepted?0:Marshal.GetLastWin32Error();
-      trace("stop accepted="+accepted+" win32="+stopError+" returnedState="+unused.State);
+     if(current==4) { ServiceStatus stopStatus; const uint serviceControlStop=0x00000001;
+      bool accepted=ControlService(service,serviceControlStop,out stopStatus); int stopError=accepted?0:Marshal.GetLastWin32Error();
+      trace("stop accepted="+accepted+" win32="+stopError+" returnedState="+stopStatus.State);
       const int serviceNotActive=1062,serviceCannotAcceptControl=1061;
       // "Not active" (1062) and "cannot accept control" (1061) are tolerated, because the waits
       // below decide the outcome.

@@ -474,9 +474,9 @@ namespace DorroLix
         internal static bool BrowserPending(DoctorReport report)
         {
             if (report == null) { return false; }
-            object quiet;
-            var reports = report.Evidence.TryGetValue("quietDeployment", out quiet) ? quiet as Dictionary<string, object> : null;
-            if (reports == null || DoctorData.Text(reports, "reason", "") != "browser-policy-application") { return false; }
+            object item;
+            var quiet = report.Evidence.TryGetValue("quietDeployment", out item) ? item as Dictionary<string, object> : null;
+            if (quiet == null || DoctorData.Text(quiet, "reason", "") != "browser-policy-application") { return false; }
             if (!report.Checks.Any(delegate (DoctorCheck c) { return c.Id == "extension" && c.State != "ok"; })) { return false; }
             return !report.Checks.Any(delegate (DoctorCheck c) { return c.Id != "extension" && NeedsAttention(report, c); });
         }
